@@ -221,7 +221,7 @@ namespace ESPU
 		}
 		public void CopyAutounattendedXML()
 		{
-			string autounattendedsrc = $@"{CurrentDrive.VolumeLetter}\LocaleSet\{SelectedSetupUILanguage.ThreeLetterISOLanguageName}\autounattend.xml";
+			string autounattendedsrc = $@"{CurrentDrive.VolumeLetter}\LocaleSet\{SelectedSetupUILanguage.ThreeLetterWindowsLanguageName}\autounattend.xml";
 			if (!File.Exists(autounattendedsrc)) throw new Exception($"Source autounattend.xml does not exist by path: {autounattendedsrc}");
 			// Overwrites any answer file already at the drive root.
 			File.Copy(autounattendedsrc, $@"{CurrentDrive.VolumeLetter}\autounattend.xml", true);

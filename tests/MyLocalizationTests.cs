@@ -13,7 +13,8 @@ namespace ESPU.Tests
         {
             "Window_Title", "NeedInternetConnectionMessage", "ISOOptionsloadingError", "WarningMessage",
             "DriveDisconnectedErrorMessage", "ImageMountingErrorMessage", "ErrorMessageTitleText",
-            "StartPageTitleText", "BrowseButtonText", "DownloadButtonText"
+            "StartPageTitleText", "BrowseButtonText", "DownloadButtonText",
+            "DataCopyPageTitleText", "SelectImageButtonText", "BurnButtonText", "CancelButtonText", "CopyAutounattendButtonText"
         };
 
         public MyLocalizationTests()
