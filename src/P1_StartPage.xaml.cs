@@ -67,12 +67,13 @@ namespace ESPU
 
             bool flg = true;
             // The ISOOptions getter runs on a worker thread so the page stays responsive while the
-            // mask is shown. If it throws, flg is cleared and navigation is skipped.
+            // mask is shown. If it throws or gives no options, the error is shown, flg is cleared
+            // and navigation is skipped.
             await Task.Run(() =>
             {
                 try
                 {
-                    if (model.ISOOptions == null) return;
+                    if (model.ISOOptions == null) throw new Exception();
                 }
                 catch (Exception)
                 {

@@ -13,7 +13,7 @@ namespace ESPU.Tests
         {
             "Window_Title", "NeedInternetConnectionMessage", "ISOOptionsloadingError", "WarningMessage",
             "DriveDisconnectedErrorMessage", "ImageMountingErrorMessage", "ErrorMessageTitleText",
-            "StartPageTitleText", "BrowseButtonText", "DownloadButtonText",
+            "StartPageTitleText", "BrowseButtonText", "DownloadButtonText", "SystemSettingsPageTitleText", "NextButtonText",
             "DataCopyPageTitleText", "SelectImageButtonText", "BurnButtonText", "CancelButtonText", "CopyAutounattendButtonText"
         };
 
