@@ -97,7 +97,7 @@ namespace ESPU
 		{
 			using (var client = new HttpClient())
 			{
-				var response = client.GetAsync(url).Result;
+				var response = await client.GetAsync(url);
 				return await response.Content.ReadAsStringAsync();
 			}
 		}
@@ -357,7 +357,7 @@ namespace ESPU
 
 			try
 			{
-				inStream = new FileStream(sIsoFile, FileMode.Open);
+				inStream = new FileStream(sIsoFile, FileMode.Open, FileAccess.Read);
 
 				return UdfReader.Detect(inStream);
 			}
@@ -371,7 +371,7 @@ namespace ESPU
 		}
 		private void CopyIsoFile(string sIsoFilePath, string destinationPath)
 		{
-			using (Stream inStream = new FileStream(sIsoFilePath, FileMode.Open))
+			using (Stream inStream = new FileStream(sIsoFilePath, FileMode.Open, FileAccess.Read))
 			{
 				if (!UdfReader.Detect(inStream))
 				{

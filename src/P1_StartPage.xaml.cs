@@ -97,8 +97,11 @@ namespace ESPU
             IPStatus status = IPStatus.TimedOut;
             try
             {
-                Ping ping = new Ping();
-                PingReply reply = ping.Send("connectivity-check.example");
+                PingReply reply;
+                using (Ping ping = new Ping())
+                {
+                    reply = ping.Send("connectivity-check.example");
+                }
                 status = reply.Status;
                 if (status == IPStatus.Success) return true;
             }

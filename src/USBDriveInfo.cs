@@ -81,7 +81,9 @@ namespace ESPU
                             VolumeLetter = logicalDrive["Name"] as string;
                             VolumeSerialNumber = logicalDrive["VolumeSerialNumber"] as string;
                         }
+                        logicalDrives.Dispose();
                     }
+                    partitions.Dispose();
 
                     DeviceName = (string)mo["Caption"];
                     // A missing Size unboxes null and throws; the catch below then drops only this
@@ -102,6 +104,7 @@ namespace ESPU
 
                 }
             }
+            queryCollection1.Dispose();
 
             return USBDeviceList;
         }
