@@ -81,8 +81,8 @@ namespace ESPU
             try
             {
                 // Any page without a wintext member throws at runtime and leaves the name empty.
-                dynamic Temp1 = pageFrame.Content as Page;
-                TempPageName = Temp1.wintext.Text;
+                dynamic page = pageFrame.Content as Page;
+                TempPageName = page.wintext.Text;
             }
             catch (Exception)
             {

@@ -57,9 +57,9 @@ namespace ESPU
 				var elservices = doc.Element("services");
 				var elservice = elservices.Elements("service").First(s => s.Attribute("name").Value == "ElBrailleSystem");
 				var elresources = elservice.Element("resources").Elements("resource");
-				var passwords = elresources.ToDictionary(elk => elk.Attribute("id").Value, elv => elv.Attribute("url").Value);
+				var isoOptions = elresources.ToDictionary(elk => elk.Attribute("id").Value, elv => elv.Attribute("url").Value);
 				// An empty resource list is reported as null, the same as a failure.
-				return passwords.Count == 0 ? null : passwords;
+				return isoOptions.Count == 0 ? null : isoOptions;
 			}
 			catch (Exception)
 			{
@@ -258,10 +258,10 @@ namespace ESPU
 		private void SetHook()
 		{
 			HwndSource source = HwndSource.FromHwnd(new WindowInteropHelper(Application.Current.MainWindow).Handle);
-			source.AddHook(new HwndSourceHook(CamListHwndHandler));
+			source.AddHook(new HwndSourceHook(DeviceChangeHwndHandler));
 			UsbNotification.RegisterUsbDeviceNotification(source.Handle);
 		}
-		private IntPtr CamListHwndHandler(IntPtr hwnd, int msg, IntPtr wparam, IntPtr lparam, ref bool handled)
+		private IntPtr DeviceChangeHwndHandler(IntPtr hwnd, int msg, IntPtr wparam, IntPtr lparam, ref bool handled)
 		{
 			if (msg == UsbNotification.WmDevicechange)
 			{
@@ -289,7 +289,7 @@ namespace ESPU
 			cancelFlag = false;
 			ProgressPosition = 0;
 
-			var temp = CurrentDrive;
+			var burnDrive = CurrentDrive;
 
 			if (CurrentDrive != null && !string.IsNullOrEmpty(IsoPath))
 			{
@@ -297,12 +297,12 @@ namespace ESPU
 				{
 					try
 					{
-						if (!CheckForRemoovable()) throw new Exception("Selected drive is NOT removable!");
+						if (!CheckForRemovable()) throw new Exception("Selected drive is NOT removable!");
 
 						// A device-change refresh can replace CurrentDrive while a step awaits, so
 						// after each await the drive is compared with the one captured at the
 						// start.
-						if (CurrentDrive == null || !temp.Equals(CurrentDrive)) throw new Exception(string.Format(locals.Dict["DriveDisconnectedErrorMessage"], temp.DisplayName));
+						if (CurrentDrive == null || !burnDrive.Equals(CurrentDrive)) throw new Exception(string.Format(locals.Dict["DriveDisconnectedErrorMessage"], burnDrive.DisplayName));
 						// This exact text is matched in the catch below to suppress the error
 						// dialog, so both strings must stay identical.
 						if (cancelFlag) throw new Exception($"Canceled By User");
@@ -323,17 +323,17 @@ namespace ESPU
 							throw new Exception(locals.Dict["ImageMountingErrorMessage"]);
 						}
 
-						if (CurrentDrive == null || !temp.Equals(CurrentDrive)) throw new Exception(string.Format(locals.Dict["DriveDisconnectedErrorMessage"], temp.DisplayName));
+						if (CurrentDrive == null || !burnDrive.Equals(CurrentDrive)) throw new Exception(string.Format(locals.Dict["DriveDisconnectedErrorMessage"], burnDrive.DisplayName));
 						if (cancelFlag) throw new Exception($"Canceled By User");
 
 						await Task.Run(() => { FormatDrive(); });
 
-						if (CurrentDrive == null || !temp.Equals(CurrentDrive)) throw new Exception(string.Format(locals.Dict["DriveDisconnectedErrorMessage"], temp.DisplayName));
+						if (CurrentDrive == null || !burnDrive.Equals(CurrentDrive)) throw new Exception(string.Format(locals.Dict["DriveDisconnectedErrorMessage"], burnDrive.DisplayName));
 						if (cancelFlag) throw new Exception($"Canceled By User");
 
 						await Task.Run(() => { CopyIsoFile(IsoPath, Path.Combine(CurrentDrive.VolumeLetter + "\\")); });
 
-						if (CurrentDrive == null || !temp.Equals(CurrentDrive)) throw new Exception(string.Format(locals.Dict["DriveDisconnectedErrorMessage"], temp.DisplayName));
+						if (CurrentDrive == null || !burnDrive.Equals(CurrentDrive)) throw new Exception(string.Format(locals.Dict["DriveDisconnectedErrorMessage"], burnDrive.DisplayName));
 						if (cancelFlag) throw new Exception($"Canceled By User");
 
 						Status = Statuses.CopyComplete;
@@ -435,7 +435,7 @@ namespace ESPU
 			}
 			if (!cancelFlag) ProgressPosition = 100;
 		}
-		private bool CheckForRemoovable()
+		private bool CheckForRemovable()
 		{
 			var removableDrives = DriveInfo.GetDrives().Where(d => d.DriveType == DriveType.Removable);
 

@@ -65,10 +65,10 @@ namespace ESPU
             w.mask.Visibility = Visibility.Visible;
             w.pb.Focus();
 
-            bool flg = true;
+            bool optionsLoaded = true;
             // The ISOOptions getter runs on a worker thread so the page stays responsive while the
-            // mask is shown. If it throws or gives no options, the error is shown, flg is cleared
-            // and navigation is skipped.
+            // mask is shown. If it throws or gives no options, the error is shown, optionsLoaded is
+            // cleared and navigation is skipped.
             await Task.Run(() =>
             {
                 try
@@ -78,14 +78,14 @@ namespace ESPU
                 catch (Exception)
                 {
                     MessageBox.Show(locals.Dict["ISOOptionsloadingError"], "", MessageBoxButton.OK, MessageBoxImage.Error);
-                    flg = false;
+                    optionsLoaded = false;
                 }
             });
 
             // The mask is hidden whether loading succeeded or failed, so the wizard never stays
             // blocked.
             w.mask.Visibility = Visibility.Collapsed;
-            if (flg)
+            if (optionsLoaded)
                 nav.Navigate(new Uri("P2_SystemSettingsPage.xaml", UriKind.RelativeOrAbsolute));
 
         }
