@@ -18,13 +18,10 @@ namespace ESPU
         protected override void OnStartup(StartupEventArgs e)
         {
 
-            string dir;
-
-            dir = System.IO.Path.GetDirectoryName(
-                        System.Reflection.Assembly.GetExecutingAssembly().Location);
+            string dir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             // Makes relative file paths resolve against the program folder, whatever folder the
             // program was started from.
-            System.IO.Directory.SetCurrentDirectory(dir);
+            Directory.SetCurrentDirectory(dir);
 
             try
             {

@@ -331,7 +331,7 @@ namespace ESPU
 						if (CurrentDrive == null || !burnDrive.Equals(CurrentDrive)) throw new Exception(string.Format(locals.Dict["DriveDisconnectedErrorMessage"], burnDrive.DisplayName));
 						if (cancelFlag) throw new Exception($"Canceled By User");
 
-						await Task.Run(() => { CopyIsoFile(IsoPath, Path.Combine(CurrentDrive.VolumeLetter + "\\")); });
+						await Task.Run(() => { CopyIsoFile(IsoPath, CurrentDrive.VolumeLetter + "\\"); });
 
 						if (CurrentDrive == null || !burnDrive.Equals(CurrentDrive)) throw new Exception(string.Format(locals.Dict["DriveDisconnectedErrorMessage"], burnDrive.DisplayName));
 						if (cancelFlag) throw new Exception($"Canceled By User");

@@ -18,7 +18,7 @@ namespace ESPU
     {
         public P1_StartPage()
         {
-            // The dictionary must be loaded before line 31 reads the window title from it.
+            // The dictionary must be loaded before the window title is read from it below.
             locals = (MyLocalization)this.FindResource("LDict");
 
             InitializeComponent();
